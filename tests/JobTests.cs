@@ -8,6 +8,7 @@ using Xunit;
 // Each job of SelleRex through the SQL Server stand-in, which binds dbo.<Name> through sql/install.sql.
 public class JobTests : IDisposable
 {
+    private static readonly string InstallSql = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "install.sql"));
     private readonly string Dir = Path.Combine(Path.GetTempPath(), "SelleRex.Tests." + Guid.NewGuid().ToString("N"));
 
     public JobTests()
@@ -152,7 +153,6 @@ public class JobTests : IDisposable
     [Fact]
     public void BuildsAStoredFilesPathFromTheFileDirSetting()
     {
-        string InstallSql = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "install.sql"));
         Environment.SetEnvironmentVariable("CONTEXT_DATABASE", At("Shop.db"));
         using (SqliteConnection Connection = new SqliteConnection("Data Source=:memory:"))
         {
@@ -176,7 +176,6 @@ public class JobTests : IDisposable
     [Fact]
     public void InstallScriptRegistersEveryAggregateFunctionAndProcedure()
     {
-        string InstallSql = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "install.sql"));
         int Objects = 0;
         foreach (Type Class in typeof(StoredProcedures).Assembly.GetTypes())
         {
