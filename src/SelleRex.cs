@@ -170,7 +170,7 @@ public class StoredProcedures
     [SqlProcedure]
     public static void FileWriteString(string FileName, string Data)
     {
-        byte[] barr = System.Text.Encoding.ASCII.GetBytes(Data);
+        byte[] barr = System.Text.Encoding.UTF8.GetBytes(Data);
         WriteFileData(FileName, barr);
     }
 
@@ -215,13 +215,17 @@ public class StoredProcedures
             {
                 Stream.Seek(Offset, SeekOrigin.Begin);
                 byte[] Buffer = new byte[Length];
-                Stream.Read(Buffer, 0, Length);
+                Array.Resize(ref Buffer, Stream.Read(Buffer, 0, Length));
 
                 return Buffer;
 
             }
             catch
             {
+                if (!IgnoreErrors)
+                {
+                    throw;
+                }
                 return null;
             }
         }
@@ -274,7 +278,10 @@ public class StoredProcedures
     [SqlFunction]
     public static byte[] FileDataGetHashSha1(byte[] FileData)
     {
-        return sha1.ComputeHash(FileData);
+        lock (sha1)
+        {
+            return sha1.ComputeHash(FileData);
+        }
     }
 
 
@@ -290,7 +297,10 @@ public class StoredProcedures
         {
             using (FileStream fs = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                return sha1.ComputeHash(fs);
+                lock (sha1)
+                {
+                    return sha1.ComputeHash(fs);
+                }
             }
         }
         catch

@@ -3,6 +3,7 @@ using SqlServer;
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 // Each job of SelleRex through the SQL Server stand-in, which binds dbo.<Name> through sql/install.sql.
@@ -97,9 +98,11 @@ public class JobTests : IDisposable
     {
         Assert.Null(Program.Run("dbo.FileWrite", At("a/b/one.bin"), "0x0102FF"));
         Assert.Null(Program.Run("dbo.FileWriteString", At("c/two.txt"), "abc"));
+        Assert.Null(Program.Run("dbo.FileWriteString", At("c/ru.txt"), "абв"));
         Assert.Equal("0xA9993E364706816ABA3E25717850C26C9CD0D89D", Program.Run("dbo.FileWriteFnc", At("d/three.txt"), "0x616263"));
         Assert.Equal(new byte[] { 1, 2, 255 }, File.ReadAllBytes(At("a/b/one.bin")));
         Assert.Equal("abc", File.ReadAllText(At("c/two.txt")));
+        Assert.Equal("абв", File.ReadAllText(At("c/ru.txt")));
         Assert.Equal("abc", File.ReadAllText(At("d/three.txt")));
     }
 
@@ -120,6 +123,7 @@ public class JobTests : IDisposable
         Program.Run("dbo.FileWriteChunk", At("big.bin"), "0x0405", "0");
         Assert.Equal("5", Program.Run("dbo.FileGetLength", At("big.bin")));
         Assert.Equal("0x030405", Program.Run("dbo.FileReadChunk", At("big.bin"), "2", "3", "0"));
+        Assert.Equal("0x0405", Program.Run("dbo.FileReadChunk", At("big.bin"), "3", "4", "0"));
     }
 
     [Fact]
@@ -148,6 +152,21 @@ public class JobTests : IDisposable
         File.WriteAllText(At("abc.txt"), "abc");
         Assert.Equal("0xA9993E364706816ABA3E25717850C26C9CD0D89D", Program.Run("dbo.FileGetHashSha1", At("abc.txt")));
         Assert.Equal("0xA9993E364706816ABA3E25717850C26C9CD0D89D", Program.Run("dbo.FileDataGetHashSha1", "0x616263"));
+        File.WriteAllBytes(At("big.bin"), new byte[1 << 22]);
+        string Expected = Program.Run("dbo.FileGetHashSha1", At("big.bin"));
+        string[] Hashes = new string[4];
+        Thread[] Sessions = new Thread[4];
+        for (int i = 0; i < Sessions.Length; i++)
+        {
+            int Session = i;
+            Sessions[i] = new Thread(() => Hashes[Session] = Program.Run("dbo.FileGetHashSha1", At("big.bin")));
+            Sessions[i].Start();
+        }
+        foreach (Thread Session in Sessions)
+        {
+            Session.Join();
+        }
+        Assert.All(Hashes, Hash => Assert.Equal(Expected, Hash));
     }
 
     [Fact]
