@@ -170,8 +170,7 @@ public class StoredProcedures
     [SqlProcedure]
     public static void FileWriteString(string FileName, string Data)
     {
-        byte[] barr = System.Text.Encoding.UTF8.GetBytes(Data);
-        WriteFileData(FileName, barr);
+        WriteFileData(FileName, Encoding.UTF8.GetBytes(Data));
     }
 
     [SqlProcedure]
