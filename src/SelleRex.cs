@@ -645,10 +645,10 @@ public class ConcatenateCommaNoDups : IBinarySerialize
             return;
         }
 
-        Accumulate2(value.Value);
+        AddValue(value.Value);
     }
 
-    private void Accumulate2(string value)
+    private void AddValue(string value)
     {
         foreach (string s in intermediateResult)
         {
@@ -665,7 +665,7 @@ public class ConcatenateCommaNoDups : IBinarySerialize
     {
         foreach (string s in other.intermediateResult)
         {
-            Accumulate2(s);
+            AddValue(s);
         }
     }
 
@@ -733,10 +733,10 @@ public class ConcatenateCommaNoDupsAsc : IBinarySerialize
             return;
         }
 
-        Accumulate2(value.Value);
+        AddValue(value.Value);
     }
 
-    private void Accumulate2(string value)
+    private void AddValue(string value)
     {
         foreach (string s in intermediateResult)
         {
@@ -753,7 +753,7 @@ public class ConcatenateCommaNoDupsAsc : IBinarySerialize
     {
         foreach (string s in other.intermediateResult)
         {
-            Accumulate2(s);
+            AddValue(s);
         }
     }
 
@@ -823,10 +823,10 @@ public class ConcatenateCrLfNoDupsAsc : IBinarySerialize
             return;
         }
 
-        Accumulate2(value.Value);
+        AddValue(value.Value);
     }
 
-    private void Accumulate2(string value)
+    private void AddValue(string value)
     {
         foreach (string s in intermediateResult)
         {
@@ -843,7 +843,7 @@ public class ConcatenateCrLfNoDupsAsc : IBinarySerialize
     {
         foreach (string s in other.intermediateResult)
         {
-            Accumulate2(s);
+            AddValue(s);
         }
     }
 
@@ -913,10 +913,10 @@ public class ConcatenateCommaSpaceAsc : IBinarySerialize
             return;
         }
 
-        Accumulate2(value.Value);
+        AddValue(value.Value);
     }
 
-    private void Accumulate2(string value)
+    private void AddValue(string value)
     {
         intermediateResult.Add(value);
     }
@@ -925,7 +925,7 @@ public class ConcatenateCommaSpaceAsc : IBinarySerialize
     {
         foreach (string s in other.intermediateResult)
         {
-            Accumulate2(s);
+            AddValue(s);
         }
     }
 
@@ -995,10 +995,10 @@ public class ConcatenateCommaSpaceNoDupsAsc : IBinarySerialize
             return;
         }
 
-        Accumulate2(value.Value);
+        AddValue(value.Value);
     }
 
-    private void Accumulate2(string value)
+    private void AddValue(string value)
     {
         foreach (string s in intermediateResult)
         {
@@ -1015,7 +1015,7 @@ public class ConcatenateCommaSpaceNoDupsAsc : IBinarySerialize
     {
         foreach (string s in other.intermediateResult)
         {
-            Accumulate2(s);
+            AddValue(s);
         }
     }
 
